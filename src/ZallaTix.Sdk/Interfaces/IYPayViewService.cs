@@ -1,0 +1,13 @@
+using ZallaTix.Sdk.Models;
+
+namespace ZallaTix.Sdk.Interfaces
+{
+    public interface IYPayViewService
+    {
+        void ShowPaymentConfirmView();
+
+        string ShowScanRequestHandlingView();
+
+        YPayConfiguration ShowConfigurationView();
+    }
+}
