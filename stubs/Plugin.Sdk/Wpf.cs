@@ -44,7 +44,7 @@ namespace Plugin.Sdk.Wpf.Interfaces
 {
     public interface IDialogService
     {
-        void ShowDialog<TViewModel>(ProcessAttachingType type, Window owner, params Parameter[] parameters)
+        void ShowDialog<TViewModel>(ProcessAttachingType type, object owner, params Parameter[] parameters)
             where TViewModel : IRoutableViewModel;
     }
 
@@ -57,10 +57,10 @@ namespace Plugin.Sdk.Wpf.Interfaces
             _scope = scope;
         }
 
-        public void ShowDialog<TViewModel>(ProcessAttachingType type, Window owner, params Parameter[] parameters)
+        public void ShowDialog<TViewModel>(ProcessAttachingType type, object owner, params Parameter[] parameters)
             where TViewModel : IRoutableViewModel
         {
-            var view = new AppRouter { Owner = owner };
+            var view = new AppRouter { Owner = owner as Window };
             var screen = new AppRouterScreen(view);
             var viewModel = _scope.Resolve<TViewModel>(parameters.Append(new TypedParameter(typeof(IScreen), screen)));
             view.Title = viewModel.UrlPathSegment;

@@ -1,5 +1,5 @@
-using LazyCache;
-using Plugin.Sdk.Interfaces;
+using System;
+using System.Linq;
 using Resto.Front.Api;
 using Xunit;
 using ZallaTix.Sdk.Models;
@@ -25,28 +25,33 @@ namespace ZallaTix.Tests
         }
 
         [Fact]
-        public void TokenIsAddedAndRemovedByAnotherPlugin()
+        public void PluginTakesTokenFromAnotherPluginAndAddsPaymentOnBill()
         {
             using (var host = new FrontHost())
             {
                 var order = host.AddOrder(7, 100m);
-                var service = new YPayService(Serilog.Core.Logger.None, new ExternalDataService(), host, new CachingService(), null, host);
-                service.Start();
+                host.AddPaymentType("Yandex Pay", "ZallaTix_QuickPayment");
+                host.LoadPlugin<ZallaTixPlugin>();
 
-                var added = host.CallExternalOperation(YPayService.ServiceName, YPayService.AddTokenOperationName,
-                    new YPayData { OrderId = order.Id, SaleToken = "p.on-token" }.ToString());
+                var added = Call(host, YPayService.AddTokenOperationName,
+                    new YPayData { OrderId = order.Id, SaleToken = "p.on-token", IsAddPaymentAutomatically = true });
                 Assert.Contains("\"IsSuccess\":true", added);
-                Assert.Equal("p.on-token", service.GetToken(order, host));
+                host.PrintBill(order);
+                Assert.Equal(100m, order.Payments.Single().Sum);
 
-                host.CallExternalOperation(YPayService.ServiceName, YPayService.RemoveTokenOperationName,
-                    new YPayData { OrderId = order.Id }.ToString());
-                Assert.Null(service.GetToken(order, host));
+                Call(host, YPayService.RemoveTokenOperationName, new YPayData { OrderId = order.Id });
+                Assert.Empty(order.Payments);
+                host.PrintBill(order);
+                Assert.Empty(order.Payments);
 
-                var sent = host.CallExternalOperation(YPayService.ServiceName, YPayService.SendClientInformationOperationName,
-                    new ClientInformation { OrderId = System.Guid.NewGuid(), Phone = "+79990000000" }.ToString());
+                var sent = Call(host, YPayService.SendClientInformationOperationName,
+                    new ClientInformation { OrderId = Guid.NewGuid(), Phone = "+79990000000" });
                 Assert.Contains("\"IsSuccess\":false", sent);
                 Assert.Contains("is not found", sent);
             }
         }
+
+        private static string Call(FrontHost host, string operationName, object data) =>
+            host.CallExternalOperation(YPayService.ServiceName, operationName, data.ToString());
     }
 }

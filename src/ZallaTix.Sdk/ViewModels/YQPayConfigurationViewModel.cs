@@ -54,6 +54,7 @@ namespace ZallaTix.Sdk.Wpf.ViewModels
         {
             var config = new YPayConfiguration
             {
+                Server = Server,
                 AuthorizationToken = AuthorizationToken,
                 BranchId = BranchId,
                 OrderPrefix = OrderPrefix
