@@ -7,7 +7,8 @@ using Resto.Front.Api.Data.Orders;
 namespace ZallaTix.Example
 {
     /// <summary>
-    /// Does the host's part: one order on the iikoFront stand-in, a token handed in by another plug-in, the bill.
+    /// Does the host's part: one order on the iikoFront stand-in, a token handed in by another plug-in, the bill,
+    /// the payment and its return through the plug-in's payment system (the Yandex Pay stand-in on 127.0.0.1:5080).
     /// Usage: ZallaTix.Example.exe &lt;order sum&gt; &lt;token&gt;
     /// </summary>
     public static class Program
@@ -29,6 +30,11 @@ namespace ZallaTix.Example
                 host.PrintBill(order);
                 PrintPayments("after the bill", order);
 
+                Run("Pay the order", () => host.PayOrder(order));
+                PrintPayments("after paying", order);
+                Run("Return the payment", () => host.ReturnPayment(order));
+                PrintPayments("after returning", order);
+
                 Call(host, "RemoveTokenToOrder", new { OrderId = order.Id });
                 PrintPayments("after RemoveTokenToOrder", order);
             }
@@ -37,6 +43,19 @@ namespace ZallaTix.Example
         private static void Call(FrontHost host, string operationName, object data)
         {
             Console.WriteLine($"{operationName}: {host.CallExternalOperation(ServiceName, operationName, JsonConvert.SerializeObject(data))}");
+        }
+
+        private static void Run(string step, Action action)
+        {
+            try
+            {
+                action();
+                Console.WriteLine($"{step}: done");
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"{step}: failed, {ex.Message}");
+            }
         }
 
         private static void PrintPayments(string title, IOrder order)

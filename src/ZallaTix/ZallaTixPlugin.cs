@@ -65,6 +65,7 @@ namespace ZallaTix
             builder.RegisterType<TransformerProcessor>().SingleInstance();
             builder.RegisterType<YPayViewService>().As<IYPayViewService>().SingleInstance();
             builder.RegisterType<YPayService>().As<IYPayService>().SingleInstance();
+            builder.RegisterType<YPayPaymentProcessor>().SingleInstance();
             builder.RegisterType<PaymentConfirmViewModel>();
             builder.RegisterType<ScanRequestHandlingViewModel>();
             builder.RegisterType<ScanHandlingViewModel>();
@@ -74,6 +75,8 @@ namespace ZallaTix
             var yPayService = container.Resolve<IYPayService>();
             yPayService.Start();
 
+            PluginContext.Operations.RegisterPaymentSystem(container.Resolve<YPayPaymentProcessor>())
+                .DisposeWith(_disposables);
             PluginContext.Notifications.BillChequePrinted
                 .Subscribe(bill => yPayService.AddYPaymentItem(bill.order, bill.operationService, bill.viewManager))
                 .DisposeWith(_disposables);

@@ -119,6 +119,7 @@ namespace Clients.General.HttpClient.Extensions
 {
     public static class StringExtensions
     {
-        public static T ConvertTo<T>(this string value) => JsonConvert.DeserializeObject<T>(value);
+        public static T ConvertTo<T>(this string value) =>
+            string.IsNullOrEmpty(value) ? default : JsonConvert.DeserializeObject<T>(value);
     }
 }

@@ -53,6 +53,20 @@ namespace Resto.Front.Api
         IDisposable RegisterExternalOperation(string serviceName, string operationName, Func<string, string> handler);
 
         string CallExternalOperation(string serviceName, string operationName, string data);
+
+        IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor);
+    }
+
+    /// <summary>An external payment system: the host calls it for the items of the payment types bound to its key.</summary>
+    public interface IPaymentProcessor
+    {
+        string PaymentSystemKey { get; }
+
+        string PaymentSystemName { get; }
+
+        void Pay(decimal sum, IOrder order, IOperationService operationService);
+
+        void ReturnPayment(decimal sum, IOrder order, IOperationService operationService);
     }
 
     public interface IEditSession

@@ -28,6 +28,8 @@ namespace Resto.Front.Api
         private readonly Subject<(IOrder order, IOperationService operationService, IViewManager viewManager)> _billChequePrinted =
             new Subject<(IOrder order, IOperationService operationService, IViewManager viewManager)>();
 
+        private readonly Dictionary<string, IPaymentProcessor> _paymentProcessors = new Dictionary<string, IPaymentProcessor>();
+
         private readonly List<IFrontPlugin> _plugins = new List<IFrontPlugin>();
 
         public FrontHost()
@@ -62,6 +64,32 @@ namespace Resto.Front.Api
         public void PrintBill(IOrder order) => _billChequePrinted.OnNext((order, this, this));
 
         public void PressButton(string caption) => _buttons[caption](this);
+
+        /// <summary>Pays the order's unprocessed items through their payment systems; a processor's exception fails the payment.</summary>
+        public void PayOrder(IOrder order)
+        {
+            foreach (var (item, processor) in ProcessorItems(order, processed: false))
+            {
+                processor.Pay(item.Sum, order, this);
+                item.IsProcessed = true;
+            }
+        }
+
+        /// <summary>Returns the order's processed items through their payment systems and removes them.</summary>
+        public void ReturnPayment(IOrder order)
+        {
+            foreach (var (item, processor) in ProcessorItems(order, processed: true))
+            {
+                processor.ReturnPayment(item.Sum, order, this);
+                GetOrder(order.Id).Items.Remove(item);
+            }
+        }
+
+        public IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor)
+        {
+            _paymentProcessors.Add(paymentProcessor.PaymentSystemKey, paymentProcessor);
+            return Disposable.Create(() => _paymentProcessors.Remove(paymentProcessor.PaymentSystemKey));
+        }
 
         public IReadOnlyList<IOrder> GetOrders() => _orders;
 
@@ -120,6 +148,13 @@ namespace Resto.Front.Api
             _plugins.ForEach(plugin => plugin.Dispose());
             _plugins.Clear();
         }
+
+        private List<(PaymentItem item, IPaymentProcessor processor)> ProcessorItems(IOrder order, bool processed) =>
+            GetOrder(order.Id).Items
+                .Where(item => item.IsProcessed == processed)
+                .Select(item => (item, processor: _paymentProcessors.TryGetValue(GetPaymentSystemKey(item.Type) ?? "", out var found) ? found : null))
+                .Where(pair => pair.processor != null)
+                .ToList();
 
         private Order GetOrder(Guid id) => _orders.FirstOrDefault(order => order.Id == id)
             ?? throw new EntityNotFoundException(id, typeof(IOrder));

@@ -10,13 +10,14 @@ using ZallaTix.Sdk.Services;
 
 namespace ZallaTix.Tests
 {
-    public class YPayClientTests : IDisposable
+    /// <summary>The Yandex Pay stand-in on a free loopback port, and the configuration that points at it.</summary>
+    public abstract class YandexPayStandIn : IDisposable
     {
-        public const string ApiKey = "test-api-key";
+        private const string ApiKey = "test-api-key";
 
         private readonly YandexPayServer _server;
 
-        public YPayClientTests()
+        protected YandexPayStandIn()
         {
             var port = FreePort();
             Configuration = new YPayConfiguration { Server = $"http://127.0.0.1:{port}", AuthorizationToken = ApiKey, BranchId = "1", OrderPrefix = "ZT" };
@@ -24,9 +25,9 @@ namespace ZallaTix.Tests
             _server.Start();
         }
 
-        public YPayConfiguration Configuration { get; }
+        protected YPayConfiguration Configuration { get; }
 
-        public static YPayClient CreateClient(YPayConfiguration configuration) =>
+        protected static YPayClient CreateClient(YPayConfiguration configuration) =>
             new YPayClient(Serilog.Core.Logger.None, options => new GenericHttpClient(options), configuration);
 
         private static int FreePort()
@@ -38,6 +39,11 @@ namespace ZallaTix.Tests
             return port;
         }
 
+        public void Dispose() => _server.Dispose();
+    }
+
+    public class YPayClientTests : YandexPayStandIn
+    {
         [Fact]
         public async Task PayCheckAndRefundPart()
         {
@@ -68,7 +74,5 @@ namespace ZallaTix.Tests
             var refused = await CreateClient(Configuration).Pay(Guid.NewGuid(), 100m, "p.on-token");
             Assert.Equal(("fail", 401, "AUTHENTICATION_ERROR"), (refused.Status, refused.Code, refused.ReasonCode));
         }
-
-        public void Dispose() => _server.Dispose();
     }
 }
