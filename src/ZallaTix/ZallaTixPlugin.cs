@@ -60,7 +60,7 @@ namespace ZallaTix
             builder.RegisterType<ExternalDataService>().As<IExternalDataService>().SingleInstance();
             builder.RegisterType<DialogService>().As<IDialogService>().SingleInstance();
             builder.RegisterType<GenericHttpClient>().As<IGenericHttpClient>();
-            builder.RegisterType<YPayClient>().As<IYPayClient>().SingleInstance();
+            builder.RegisterType<YPayClient>().As<IYPayClient>();
             builder.RegisterType<StringTransformer>().As<IStringTransformer>();
             builder.RegisterType<TransformerProcessor>().SingleInstance();
             builder.RegisterType<YPayViewService>().As<IYPayViewService>().SingleInstance();

@@ -38,7 +38,7 @@ namespace ZallaTix.Tests
         public YPayConfiguration ShowConfigurationView() => throw new NotSupportedException();
 
         private void RegisterProcessor() => _host.RegisterPaymentSystem(new YPayPaymentProcessor(Serilog.Core.Logger.None, _service, this,
-            new TransformerProcessor(new[] { new StringTransformer() }), CreateClient(Configuration), _externalData));
+            new TransformerProcessor(new[] { new StringTransformer() }), () => CreateClient(Configuration), _externalData));
 
         [Fact]
         public void StoredTokenPaysOrderSumAndReturnRefundsIt()

@@ -24,7 +24,7 @@ namespace ZallaTix.Sdk.Services
 
         private readonly TransformerProcessor _transformerProcessor;
 
-        private readonly IYPayClient _client;
+        private readonly Func<IYPayClient> _clientFactory;
 
         private readonly IExternalDataService _externalDataService;
 
@@ -33,14 +33,14 @@ namespace ZallaTix.Sdk.Services
             IYPayService yPayService,
             IYPayViewService viewService,
             TransformerProcessor transformerProcessor,
-            IYPayClient client,
+            Func<IYPayClient> clientFactory,
             IExternalDataService externalDataService)
         {
             _logger = logger;
             _yPayService = yPayService;
             _viewService = viewService;
             _transformerProcessor = transformerProcessor;
-            _client = client;
+            _clientFactory = clientFactory;
             _externalDataService = externalDataService;
         }
 
@@ -61,18 +61,19 @@ namespace ZallaTix.Sdk.Services
                 var orderId = _yPayService.AddYOrderId(order, operationService)
                     ?? throw new PaymentActionFailedException("Не удалось создать заказ Yandex Pay");
 
+                var yPayClient = _clientFactory();
                 var clientInformation = _externalDataService.TryGetOrderExternalData(YPayService.ClientInformationKey, order);
                 if (!string.IsNullOrWhiteSpace(clientInformation))
                 {
                     var client = JsonConvert.DeserializeObject<ClientInformation>(clientInformation);
-                    _client.SendClientInfo(client.Phone, client.Email).GetAwaiter().GetResult();
+                    yPayClient.SendClientInfo(client.Phone, client.Email).GetAwaiter().GetResult();
                 }
 
-                var payment = _client.Pay(orderId, sum, token).GetAwaiter().GetResult();
+                var payment = yPayClient.Pay(orderId, sum, token).GetAwaiter().GetResult();
                 if (payment?.Status != "success")
                     throw Refused(payment?.Reason);
 
-                var status = _client.CheckStatus(orderId).GetAwaiter().GetResult();
+                var status = yPayClient.CheckStatus(orderId).GetAwaiter().GetResult();
                 var paymentStatus = status?.Data?.Order?.PaymentStatus;
                 if (paymentStatus != "CAPTURED" && paymentStatus != "CONFIRMED")
                     throw Refused(status?.Reason ?? $"статус оплаты {paymentStatus}");
@@ -94,7 +95,7 @@ namespace ZallaTix.Sdk.Services
                 var orderId = _yPayService.GetOrderId(order, operationService)
                     ?? throw new PaymentActionFailedException("Не найден заказ Yandex Pay для возврата");
 
-                var refund = _client.Refund(orderId, sum).GetAwaiter().GetResult();
+                var refund = _clientFactory().Refund(orderId, sum).GetAwaiter().GetResult();
                 if (refund?.Status != "success" || refund.Data?.Operation?.Status == "FAIL")
                     throw Refused(refund?.Reason);
 
