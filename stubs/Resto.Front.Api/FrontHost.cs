@@ -1,6 +1,7 @@
 // Stand-in for the iikoFront host (a host program, not rebuilt): a plain in-memory host with orders, payment types
-// bound to payment-system keys, edit sessions applied on SubmitChanges, the registry of external operations,
-// the bill notification and the plug-ins menu. Popups and the API's log are written to the console.
+// bound to payment-system keys, edit sessions applied on SubmitChanges (a processed payment item isn't deleted),
+// the registry of external operations, the bill notification and the plug-ins menu.
+// Popups and the API's log are written to the console.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -113,6 +114,8 @@ namespace Resto.Front.Api
 
         public void DeleteExternalPaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials)
         {
+            if (paymentItem.IsProcessed)
+                throw new ConstraintViolationException("A processed payment item can't be deleted");
             GetOrder(order.Id).Items.Remove((PaymentItem)paymentItem);
         }
 

@@ -37,7 +37,7 @@ namespace ZallaTix.Tests
         private void AddPayment(IPaymentType type, decimal sum)
         {
             var session = _host.CreateEditSession();
-            session.AddExternalPaymentItem(sum, true, null, null, type, _order);
+            session.AddExternalPaymentItem(sum, false, null, null, type, _order);
             _host.SubmitChanges(session, _host);
         }
 
@@ -51,7 +51,7 @@ namespace ZallaTix.Tests
 
             Assert.True(_service.AddYPaymentItem(_order, _host, this));
 
-            Assert.Equal(new[] { 50m, 180m }, _order.Payments.Select(p => p.Sum));
+            Assert.Equal(new[] { 50m, 200m }, _order.Payments.Select(p => p.Sum));
             Assert.Equal(quickPay, _order.Payments.Last().Type);
         }
 

@@ -51,6 +51,24 @@ namespace ZallaTix.Tests
             }
         }
 
+        [Fact]
+        public void TokenCommandsReportWhatFails()
+        {
+            using (var host = new FrontHost())
+            {
+                var order = host.AddOrder(8, 100m);
+                var session = host.CreateEditSession();
+                session.AddExternalPaymentItem(100m, true, null, null, host.AddPaymentType("Yandex Pay", "ZallaTix_QuickPayment"), order);
+                host.SubmitChanges(session, host);
+                host.LoadPlugin<ZallaTixPlugin>();
+
+                Assert.Contains("\"IsSuccess\":false", Call(host, YPayService.AddTokenOperationName,
+                    new YPayData { OrderId = Guid.NewGuid(), SaleToken = "p.on-token" }));
+                Assert.Contains("\"IsSuccess\":false", Call(host, YPayService.RemoveTokenOperationName, new YPayData { OrderId = order.Id }));
+                Assert.Single(order.Payments);
+            }
+        }
+
         private static string Call(FrontHost host, string operationName, object data) =>
             host.CallExternalOperation(YPayService.ServiceName, operationName, data.ToString());
     }

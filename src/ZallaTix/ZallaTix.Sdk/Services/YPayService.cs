@@ -168,6 +168,7 @@ namespace ZallaTix.Sdk.Services
             catch (Exception ex)
             {
                 _logger.WithoutSentry().Error(ex, "Error while adding YPayData");
+                throw;
             }
         }
 
@@ -190,6 +191,7 @@ namespace ZallaTix.Sdk.Services
             catch (Exception ex)
             {
                 _logger.WithoutSentry().Error(ex, "Error while removing YPayData for order {orderNum}", order.Number);
+                throw;
             }
         }
 
@@ -215,6 +217,7 @@ namespace ZallaTix.Sdk.Services
                 catch (Exception ex)
                 {
                     _logger.WithoutSentry().Error(ex, "Error while removing old payment item");
+                    throw;
                 }
             }
         }
@@ -304,6 +307,7 @@ namespace ZallaTix.Sdk.Services
                     .Execute(() =>
                     {
                         order = operationService.TryGetOrderById(order.Id);
+                        sum = order.ResultSum - order.Payments.Sum(s => s.Sum);
 
                         if (sum > 0)
                         {
