@@ -183,7 +183,7 @@ namespace ZallaTix.Sdk.Services
                 {
                     var paymentId = GetPaymentId(operationService);
                     if (paymentId.HasValue)
-                        RemoveYandexQuicPayment(paymentId.Value, order, operationService);
+                        RemoveYandexQuickPayment(paymentId.Value, order, operationService);
                 }
 
                 _logger.Information($"Remove YPayData for order {order.Number}.");
@@ -201,7 +201,7 @@ namespace ZallaTix.Sdk.Services
             RemoveYToken(order, removePaymentItem, operationService);
         }
 
-        private void RemoveYandexQuicPayment(Guid paymentId, IOrder order, IOperationService operationService)
+        private void RemoveYandexQuickPayment(Guid paymentId, IOrder order, IOperationService operationService)
         {
             var removingItems = order.Payments.Where(q => q.Type.Id.Equals(paymentId));
             foreach (var removingItem in removingItems)
@@ -292,7 +292,7 @@ namespace ZallaTix.Sdk.Services
 
                 payment = operationService.GetPaymentTypeById(paymentId.Value);
 
-                RemoveYandexQuicPayment(payment.Id, order, operationService);
+                RemoveYandexQuickPayment(payment.Id, order, operationService);
 
                 const int delayMilliseconds = 500;
                 const int retryCount = 10;
@@ -438,7 +438,7 @@ namespace ZallaTix.Sdk.Services
 
             try
             {
-                AddExternalClientInfo(arg.Item1);
+                AddExternalClientInfo(arg.clientInformation);
             }
             catch (Exception ex)
             {
