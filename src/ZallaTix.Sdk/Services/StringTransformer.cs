@@ -22,7 +22,7 @@ namespace ZallaTix.Sdk.Services
                 throw new ArgumentException($"Cannot convert {value.GetType().Name} to a string");
             }
 
-            return str.ToString();
+            return str;
         }
 
         public Type TargetType => typeof(string);

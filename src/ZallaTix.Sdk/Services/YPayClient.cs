@@ -122,13 +122,12 @@ namespace ZallaTix.Sdk.Services
             try
             {
                 _logger.Verbose("Sending client info: {0}", _configuration.Server);
-                var headers = Headers;
-                headers["software-authorization"] = "<software-authorization-token>";
+                Headers["software-authorization"] = "<software-authorization-token>";
                 var response = await _httpClient.ExecuteAsync<string>(r =>
                 {
                     r.Method = HttpMethod.Post;
                     r.Path = ResolvePath;
-                    r.Headers = headers;
+                    r.Headers = Headers;
                     r.ContentType = ContentType.Json;
                     r.Body = new ResolveRequest
                     {

@@ -267,7 +267,7 @@ namespace ZallaTix.Sdk.Services
                 decimal sum = order.ResultSum - order.Payments.Sum(s => s.Sum);
                 if (sum == 0)
                 {
-                    _logger.Information("Adding automatically yandex payment item is ignore, result sum = {value}", 0);
+                    _logger.Information("Adding automatically yandex payment item is ignore, result sum = {value}", sum);
                     return false;
                 }
 
@@ -398,7 +398,7 @@ namespace ZallaTix.Sdk.Services
                 order = operationService.TryGetOrderById(order.Id);
                 return Guid.TryParse(_externalDataService.TryGetOrderExternalData(YPayOrderIdKey, order), out orderId)
                     ? orderId
-                    : (Guid?)null;
+                    : null;
             }
             catch (Exception ex)
             {

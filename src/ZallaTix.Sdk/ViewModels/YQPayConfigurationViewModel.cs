@@ -21,7 +21,7 @@ namespace ZallaTix.Sdk.Wpf.ViewModels
         
         private Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
 
-        public string UrlPathSegment => "YQPayConfigurationViewModel";
+        public string UrlPathSegment => nameof(YQPayConfigurationViewModel);
         public IScreen HostScreen { get; }
         
         public ReactiveCommand<Unit, Unit> CloseCommand { get; }
